@@ -196,7 +196,7 @@ namespace lanrirex.Tests
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
                 {
-                    Control[] all = Descendants(dialog).ToArray();
+                    Control[] all = dialog.Controls.Cast<Control>().ToArray();
                     ComboBox name = all.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
                     if (name != null)
                     {
@@ -217,18 +217,6 @@ namespace lanrirex.Tests
             finally
             {
                 timer.Dispose();
-            }
-        }
-
-        private static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent)
-        {
-            foreach (Control child in parent.Controls)
-            {
-                yield return child;
-                foreach (Control grandChild in Descendants(child))
-                {
-                    yield return grandChild;
-                }
             }
         }
 
