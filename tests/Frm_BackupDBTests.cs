@@ -99,10 +99,9 @@ namespace lanrirex.Tests
         [Fact]
         public void Backup_WritesDatedDumpWithRows()
         {
-            Sql("DROP TABLE IF EXISTS t; CREATE TABLE t(id INT PRIMARY KEY, name VARCHAR(20));" +
-                " INSERT INTO t VALUES (1,'甲'),(2,'乙');");
+            Sql(TwoRows);
             // 服务停止时，开始备份先启动它
-            Run("mysqladmin", "-h127.0.0.1 -P3307 -uroot -pYOUR_DB_PASSWORD shutdown");
+            Run("mysqladmin", Server + " shutdown");
             using (Frm_BackupDB form = Open())
             {
                 string file = BackupNow(form);
@@ -117,8 +116,7 @@ namespace lanrirex.Tests
         public void Restore_LoadsChosenFile_UpdateOnce_NoKeepsData()
         {
             string data = InstallKey(@"SOFTWARE\edoc").Replace('\\', '/') + "/mysql-5.7-winx64/data/";
-            Sql("DROP TABLE IF EXISTS upd; DROP TABLE IF EXISTS t; CREATE TABLE t(id INT PRIMARY KEY, name VARCHAR(20));" +
-                " INSERT INTO t VALUES (1,'甲'),(2,'乙');");
+            Sql("DROP TABLE IF EXISTS upd; " + TwoRows);
             File.Delete(data + "updated.txt");
             File.WriteAllText(data + "update.sql", "CREATE TABLE IF NOT EXISTS upd(x INT); INSERT INTO upd VALUES (1);");
             try
@@ -152,6 +150,11 @@ namespace lanrirex.Tests
         #endregion
 
         #region 辅助
+
+        private const string Server = "-h127.0.0.1 -P3307 -uroot -pYOUR_DB_PASSWORD";
+
+        private const string TwoRows = "DROP TABLE IF EXISTS t; CREATE TABLE t(id INT PRIMARY KEY, name VARCHAR(20));" +
+                                       " INSERT INTO t VALUES (1,'甲'),(2,'乙');";
 
         private static Frm_BackupDB Open()
         {
@@ -251,7 +254,7 @@ namespace lanrirex.Tests
 
         private static string Sql(string query)
         {
-            return Run("mysql", "-h127.0.0.1 -P3307 -uroot -pYOUR_DB_PASSWORD --default-character-set=utf8 -N edoc -e \"" + query + "\"");
+            return Run("mysql", Server + " --default-character-set=utf8 -N edoc -e \"" + query + "\"");
         }
 
         private static string Run(string program, string arguments)
