@@ -77,10 +77,19 @@ namespace lanrirex
                 return;
             }
             // mysqldump -r does not create missing folders, so the target folder is created here
-            // first.
-            if (!Directory.Exists(backupPath))
+            // first; a folder that is unset, empty or invalid is reported and the flag is reset.
+            try
             {
-                Directory.CreateDirectory(backupPath);
+                if (!Directory.Exists(backupPath))
+                {
+                    Directory.CreateDirectory(backupPath);
+                }
+            }
+            catch
+            {
+                ShowErrorMessage("备份路径无效！");
+                working = false;
+                return;
             }
             Backup();
             working = false;

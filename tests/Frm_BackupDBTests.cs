@@ -73,12 +73,19 @@ namespace lanrirex.Tests
         }
 
         [Fact]
-        public void CustomPath_NextBackupGoesThere()
+        public void CustomPath_NextBackupGoesThere_EmptyIsReported()
         {
             string folder = TempFolder();
             using (Frm_BackupDB form = Open())
             {
                 TextBox path = (TextBox)Ctl(form, "TxtBox_BackupPath");
+                // 保存空路径后备份：报错，且不挡住下一次备份
+                Click(form, "Btn_CustomPath");
+                path.Text = "";
+                Click(form, "Btn_CustomPath");
+                Click(form, "Btn_BackupStart");
+                Assert.Contains("备份路径无效！", Ctl(form, "TxtBox_Log").Text);
+
                 Click(form, "Btn_CustomPath");
                 Assert.Equal("保存路径", Ctl(form, "Btn_CustomPath").Text);
                 Assert.False(path.ReadOnly);
