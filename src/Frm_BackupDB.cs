@@ -218,9 +218,8 @@ namespace lanrirex
                                 // later restores skip it once the marker exists.
                                 CmdUtils.Cmd(installPath + "\\mysql-5.7-winx64\\bin", "mysql -h127.0.0.1 -P3307 -uroot -pYOUR_DB_PASSWORD edoc < \""+installPath + "\\mysql-5.7-winx64\\data\\update.sql\"");
                                 // The marker is written after the script command returns, whatever
-                                // that command's outcome; the handle from File.Create is not
-                                // closed here.
-                                File.Create(installPath + "\\mysql-5.7-winx64\\data\\updated.txt");
+                                // that command's outcome; its handle is closed at once.
+                                File.Create(installPath + "\\mysql-5.7-winx64\\data\\updated.txt").Close();
                             }
                         }
 
