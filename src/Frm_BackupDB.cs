@@ -160,7 +160,10 @@ namespace lanrirex
                     return null;
                 }
             }
-            return (string)registryKey.GetValue("InstallPath");
+            using (registryKey)
+            {
+                return (string)registryKey.GetValue("InstallPath");
+            }
         }
 
         /// <summary>
