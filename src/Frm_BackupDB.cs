@@ -14,10 +14,10 @@ namespace lanrirex
         private static string backupPath;
         private bool working;
         /// <summary>
-        /// Static fields are shared by every instance of this form, so a second window sees the
-        /// same paths and edit mode.
+        /// The path fields are static and shared by every instance of this form, so a second window
+        /// sees the same paths; edit mode belongs to each window, like its button text.
         /// </summary>
-        private static bool customFlag;
+        private bool customFlag;
 
         #region 
 
