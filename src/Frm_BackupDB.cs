@@ -19,7 +19,7 @@ namespace lanrirex
         /// </summary>
         private bool customFlag;
 
-        #region 
+        #region 初始化
 
         public Frm_BackupDB()
         {
